@@ -146,6 +146,7 @@ namespace Galrolio
                     notifier.MID = pair.Key & 0xffff0000;
                     notifier.Handle = 0;
                     notifier.Stream = pair.Value;
+                    notifier.Sender = tcp;
                     // A reply of the same type releases the pending request so it is not resent.
                     waitStreams.Remove(notifier.PID);
                     entity.PostMessage(notifier);
@@ -372,7 +373,7 @@ namespace Galrolio
             /// </summary>
             static readonly int headerSize = 6;
             private int offset = 0;
-            static Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             private byte[] recvstream = new byte[16384];
             private Queue<KeyValuePair<uint, MemoryStream>> messages = new Queue<KeyValuePair<uint, MemoryStream>>();
             private Queue<MemoryStream> waitMessages = new Queue<MemoryStream>();

@@ -67,6 +67,7 @@ namespace Engine.Foundation
             MID = Id<T>.Value & 0xffff0000;
 			PID = Id<T>.Value;
             Serializer.Serialize<T>(Stream, msg);
+			Stream.Position = 0;
         }
     }
 }
