@@ -57,8 +57,14 @@ namespace Tests
             Game.Reset();
             Network.Write(new RoomBroadcastExceptMe { RoomId = 1, CustomData = new byte[0] });
             Network.Write(new RoomBroadcastExceptMe { RoomId = 2, CustomData = new byte[0] });
+            Game.Pump(() => Network.State == State.WaitInputAuth);
+            // Written on a connection that waits for credentials: held, and the connection stays.
+            Network.Write(new LeaveRoom { RoomId = 5 });
+            Network.Write(new LeaveRoom { RoomId = 6 }, false);
+            Assert.Equal(State.WaitInputAuth, Network.State);
             Game.LogIn();
-            Game.Pump(() => Game.Last<RoomBroadcastExceptMe>() != null);
+            Game.Pump(() => Game.Last<RoomBroadcastExceptMe>() != null && Game.Last<LeaveRoom>() != null);
+            Assert.Equal(5, Game.Last<LeaveRoom>().RoomId);
 
             Network.Write(new RoomBroadcastExceptMe { RoomId = 3, CustomData = new byte[0] });
             Game.Pump(() => Game.Last<RoomBroadcastExceptMe>().RoomId == 3);
@@ -106,10 +112,11 @@ namespace Tests
                 Thread.Sleep(50);
                 stream.Write(split, 3, split.Length - 3);
                 stream.Write(Frame(new LeaveRoom { RoomId = 2 }).Concat(Frame(new LeaveRoom { RoomId = 3 })).ToArray());
+                // Two 40 KB frames back to back: the read that ends the first holds over 16 KiB of the second.
                 var large = new SampleEcho();
-                large.Values.AddRange(Enumerable.Range(100000, 6000));
-                stream.Write(Frame(large));
-                Game.Pump(() => Game.Last<SampleEcho>() != null);
+                large.Values.AddRange(Enumerable.Range(100000, 10000));
+                stream.Write(Frame(large).Concat(Frame(large)).ToArray());
+                Game.Pump(() => Game.Received.OfType<SampleEcho>().Count() == 2);
                 Assert.Equal(new[] { 1, 2, 3 }, Game.Received.OfType<LeaveRoom>().Select(m => m.RoomId));
                 Assert.Equal(large.Values, Game.Last<SampleEcho>().Values);
 

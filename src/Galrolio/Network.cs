@@ -33,13 +33,14 @@ namespace Galrolio
 
         /// <summary>
         /// With waitResponse, the built stream is queued per message type so it can be resent after
-        /// login, and a second send of the same type is dropped until its reply arrives.
+        /// login, and a second send of the same type is dropped until its reply arrives. Either form is
+        /// sent at once only in Auth or Establish, as Tcp.Write closes the connection in any other state.
         /// </summary>
         public static void Write<T>(T msg, bool waitResponse = true) where T : new()
         {
             if (!waitResponse)
             {
-                if (tcp != null)
+                if (tcp != null && (tcp.Now == Tcp.State.Establish || tcp.Now == Tcp.State.Auth))
                     tcp.Notify<T>(msg);
             }
             else
@@ -51,7 +52,7 @@ namespace Galrolio
                 var stream = Build<T>(msg);
                 waitStreams.Add(Id<T>.Value, stream);
 
-                if (tcp != null)
+                if (tcp != null && (tcp.Now == Tcp.State.Establish || tcp.Now == Tcp.State.Auth))
                     tcp.Notify<T>(msg);
             }
         }
@@ -170,8 +171,13 @@ namespace Galrolio
                         }
                     }
                     else {
-                        // Login is parked until SetAuth supplies credentials.
-                        tcp.Now = Tcp.State.WaitInputAuth;
+                        // Login is parked until SetAuth supplies credentials, unless the receive
+                        // thread has closed the connection meanwhile.
+                        lock (tcp)
+                        {
+                            if (tcp.Now != Tcp.State.Close)
+                                tcp.Now = Tcp.State.WaitInputAuth;
+                        }
                     }
 
                 }
@@ -311,6 +317,7 @@ namespace Galrolio
                 }
                 catch (Exception e)
                 {
+                    socket.Close();
                     Now = Tcp.State.Idle;
                     Log("connectComplete " + e.ToString());
                 }
@@ -347,10 +354,10 @@ namespace Galrolio
                             return;
                         }
                         int mallocstream = 16384;
-                        // When not one frame was consumed, the buffer is doubled so a frame larger
-                        // than the buffer can still fit.
-                        if (mstream.Position == 0)
-                            mallocstream = (int)mstream.Length * 2;
+                        // When not one frame was consumed, or the unparsed tail fills 16384 bytes,
+                        // the buffer is twice the tail so a frame larger than the buffer can still fit.
+                        if (mstream.Position == 0 || offset >= mallocstream)
+                            mallocstream = offset * 2;
 
                         byte[] arr = new byte[mallocstream];
                         // The unparsed tail is moved to the start of a new buffer, so queued
