@@ -38,9 +38,10 @@ namespace Galrolio
         /// </summary>
         public static void Write<T>(T msg, bool waitResponse = true) where T : new()
         {
+            bool sendNow = tcp != null && (tcp.Now == Tcp.State.Establish || tcp.Now == Tcp.State.Auth);
             if (!waitResponse)
             {
-                if (tcp != null && (tcp.Now == Tcp.State.Establish || tcp.Now == Tcp.State.Auth))
+                if (sendNow)
                     tcp.Notify<T>(msg);
             }
             else
@@ -52,7 +53,7 @@ namespace Galrolio
                 var stream = Build<T>(msg);
                 waitStreams.Add(Id<T>.Value, stream);
 
-                if (tcp != null && (tcp.Now == Tcp.State.Establish || tcp.Now == Tcp.State.Auth))
+                if (sendNow)
                     tcp.Notify<T>(msg);
             }
         }
