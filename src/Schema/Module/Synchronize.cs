@@ -12,8 +12,6 @@ namespace Schema.Module
     [Engine.Foundation.Attributes.Initialize]
     public abstract class Synchronize : Engine.Framework.Module
     {
-        private static Engine.Framework.Module.MessageHandler<Schema.Module.Synchronize>.Callback callback;
-
         protected virtual void OnMessageExeception(Exception e, Notifier notifier)
         {
             Console.WriteLine(e);
@@ -48,7 +46,7 @@ namespace Schema.Module
         /// </summary>
         public static void Initialize()
         {
-            handlers.Regist(Engine.Foundation.Id<SampleSyncMessage>.Value, delegate (Schema.Module.Synchronize instance, Notifier notifier) {
+            handlers.Regist(Id<SampleSyncMessage>.Value, delegate (Synchronize instance, Notifier notifier) {
                 // Reads the payload from the notifier stream, which starts just after the 6-byte
                 // frame header.
                 SampleSyncMessage arg = ProtoBuf.Serializer.Deserialize<SampleSyncMessage>(notifier.Stream);
@@ -59,7 +57,7 @@ namespace Schema.Module
         public static void GenerateId()
         {
             // Module id; incoming ids masked with 0xffff0000 are compared against this value.
-            Engine.Foundation.Id<Schema.Module.Synchronize>.Value=(0x10020000);
+            Id<Synchronize>.Value = 0x10020000;
         }
 
 
@@ -71,6 +69,6 @@ namespace Schema.Module
             throw new NotImplementedException();
         }
 
-        private static Engine.Framework.Module.MessageHandler<Schema.Module.Synchronize> handlers = new Engine.Framework.Module.MessageHandler<Schema.Module.Synchronize>();
+        private static MessageHandler<Synchronize> handlers = new MessageHandler<Synchronize>();
     }
 }

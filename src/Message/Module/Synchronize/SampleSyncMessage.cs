@@ -57,7 +57,7 @@ namespace Message.Module.Synchronize
         public static void GenerateId() {
 						// The upper 16 bits match the Synchronize module id 0x10020000, which
 						// routes this message to that module.
-						Engine.Foundation.Id<SampleSyncMessage>.Value=(0x1002F000);
+						Engine.Foundation.Id<SampleSyncMessage>.Value = 0x1002F000;
         }
     }
 }
