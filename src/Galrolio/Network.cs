@@ -21,12 +21,12 @@ namespace Galrolio
         public static void StartUp()
         {
             GenerateId.StartUp();
-            Engine.Foundation.Attributes.Initialize.StartUp();
-            Network.Log = new LogCallback(DefaultLog);
+            Initialize.StartUp();
+            Log = DefaultLog;
         }
 
         public static void DefaultLog(string message) { }
-        public static void AddModule<T>(T module) where T : Engine.Framework.Module
+        public static void AddModule<T>(T module) where T : Module
         {
             entity.AddModule<T>(module);
         }
@@ -62,7 +62,7 @@ namespace Galrolio
             get;
             set;
         }
-        public static void SetSerializer(Engine.Framework.Module.Serializable value)
+        public static void SetSerializer(Module.Serializable value)
         {
             serializer = value;
         }
@@ -79,8 +79,6 @@ namespace Galrolio
         /// </summary>
         public static string AesEncript(string value)
         {
-
-            ICryptoTransform encImp = rijAlg.CreateEncryptor();
             // The StreamWriter must be disposed before ToArray so the final padded block is
             // flushed into msEncrypt.
             using (var msEncrypt = new MemoryStream())
@@ -92,10 +90,7 @@ namespace Galrolio
                     swEncrypt.Write(value);
                 }
 
-                var dd = msEncrypt.ToArray();
-
-                string base64 = Convert.ToBase64String(dd);
-                return base64;
+                return Convert.ToBase64String(msEncrypt.ToArray());
             }
 
 
@@ -106,15 +101,12 @@ namespace Galrolio
         /// </summary>
         public static string AesDecrypt(string value)
         {
-            byte[] valueb = Convert.FromBase64String(value);
-            using (var msDecrypt = new MemoryStream(valueb))
+            using (var msDecrypt = new MemoryStream(Convert.FromBase64String(value)))
             {
                 using (var csDecrypt = new CryptoStream(msDecrypt, rijAlg.CreateDecryptor(), CryptoStreamMode.Read))
                 using (var srDecrypt = new StreamReader(csDecrypt))
                 {
-                    string plaintextCode = srDecrypt.ReadToEnd();
-
-                    return plaintextCode;
+                    return srDecrypt.ReadToEnd();
                 }
             }
 
@@ -181,10 +173,6 @@ namespace Galrolio
                         }
                     }
 
-                }
-                else if (tcp.Now == Tcp.State.Auth)
-                { 
-                
                 }
             }
         }
@@ -379,7 +367,7 @@ namespace Galrolio
             /// <summary>
             /// Header is a 2-byte total size plus a 4-byte message id, both little-endian.
             /// </summary>
-            static readonly int headerSize = 6;
+            const int headerSize = 6;
             private int offset = 0;
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             private byte[] recvstream = new byte[16384];
@@ -405,7 +393,6 @@ namespace Galrolio
                         break;
                     }
                     UInt32 id = BitConverter.ToUInt32(dd, offset + 2);
-                    UInt32 mid = id & (uint)0xffff0000;
                     // Payload view over the shared buffer, e.g. size 10 gives 4 payload bytes
                     // starting at offset+6.
                     MemoryStream stream = new MemoryStream(dd, offset + headerSize, size-headerSize, true, true);
@@ -423,7 +410,7 @@ namespace Galrolio
                 ProtoBuf.Serializer.Serialize<T>(stream, msg);
 
                 BinaryWriter w = new BinaryWriter(payload);
-                UInt16 size = 6;
+                UInt16 size = headerSize;
                  // Size includes the header and is 16-bit, so payloads over 65529 bytes wrap.
                  size += (ushort)stream.Length;
                 w.Write(size);
@@ -439,9 +426,9 @@ namespace Galrolio
                 ProtoBuf.Serializer.Serialize<T>(stream, msg);
 
                 BinaryWriter w = new BinaryWriter(payload);
-                UInt16 size = 6;
+                UInt16 size = headerSize;
                 size += (ushort)stream.Length;
-                w.Write((UInt16)size);
+                w.Write(size);
                 w.Write(Id<T>.Value);
                 w.Write(stream.GetBuffer(), 0, (int)stream.Length);
 
@@ -590,7 +577,7 @@ namespace Galrolio
 
         }
         public delegate void LogCallback(string message);
-        private static Engine.Framework.Module.Serializable serializer = new Engine.Framework.Module.DefaultSerializer();
+        private static Module.Serializable serializer = new Module.DefaultSerializer();
         private static Entity entity = new Entity();
         private static Rijndael rijAlg = Rijndael.Create();
         private static Network instance = new Network();
