@@ -301,7 +301,7 @@ namespace Galrolio
                    Now = Tcp.State.Wait;
                    // The receive callback runs on a pool thread; state shared with Update is
                    // guarded by lock(this).
-                   socket.BeginReceive(recvstream, 0, 16384, SocketFlags.None, RecvComplete, null);
+                   socket.BeginReceive(recvBuffer, 0, 16384, SocketFlags.None, RecvComplete, null);
                     Log("connectComplete");
                 }
                 catch (Exception e)
@@ -332,7 +332,7 @@ namespace Galrolio
                         // total starts from the saved offset.
                         transferred = offset + transferred;
 
-                        MemoryStream mstream = new MemoryStream(recvstream, 0, transferred, true, true);
+                        MemoryStream mstream = new MemoryStream(recvBuffer, 0, transferred, true, true);
                         OnRead(mstream);
 
                         // offset becomes the count of bytes left unparsed, an incomplete frame.
@@ -342,18 +342,18 @@ namespace Galrolio
                             Disconnect();
                             return;
                         }
-                        int mallocstream = 16384;
+                        int bufferSize = 16384;
                         // When not one frame was consumed, or the unparsed tail fills 16384 bytes,
                         // the buffer is twice the tail so a frame larger than the buffer can still fit.
-                        if (mstream.Position == 0 || offset >= mallocstream)
-                            mallocstream = offset * 2;
+                        if (mstream.Position == 0 || offset >= bufferSize)
+                            bufferSize = offset * 2;
 
-                        byte[] arr = new byte[mallocstream];
+                        byte[] arr = new byte[bufferSize];
                         // The unparsed tail is moved to the start of a new buffer, so queued
                         // message streams keep pointing at the old array.
-                        Array.Copy(recvstream, mstream.Position, arr, 0, offset);
-                        recvstream = arr;
-                        socket.BeginReceive(recvstream, offset, mallocstream - offset, SocketFlags.None, RecvComplete, null);
+                        Array.Copy(recvBuffer, mstream.Position, arr, 0, offset);
+                        recvBuffer = arr;
+                        socket.BeginReceive(recvBuffer, offset, bufferSize - offset, SocketFlags.None, RecvComplete, null);
                         return;
                     }
                     catch (Exception)
@@ -370,37 +370,37 @@ namespace Galrolio
             const int headerSize = 6;
             private int offset = 0;
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            private byte[] recvstream = new byte[16384];
+            private byte[] recvBuffer = new byte[16384];
             private Queue<KeyValuePair<uint, MemoryStream>> messages = new Queue<KeyValuePair<uint, MemoryStream>>();
             private Queue<MemoryStream> waitMessages = new Queue<MemoryStream>();
             private MemoryStream nowWrite = null;
 
-            private void OnRead(MemoryStream transferred)
+            private void OnRead(MemoryStream received)
             {
                 int offset = 0;
-                byte[] dd = transferred.GetBuffer();
+                byte[] buffer = received.GetBuffer();
                 // A frame is taken only when its full size fits in what remains; a partial frame
                 // stays for the next read.
-                while ((transferred.Length-offset)> 2)
+                while ((received.Length-offset)> 2)
                 {
-                    UInt16 size = BitConverter.ToUInt16(dd, offset);
+                    UInt16 size = BitConverter.ToUInt16(buffer, offset);
                     if (size < headerSize)
                     {
                         throw new InvalidDataException("packet size smaller than header");
                     }
-                    if (size > transferred.Length- offset)
+                    if (size > received.Length- offset)
                     {
                         break;
                     }
-                    UInt32 id = BitConverter.ToUInt32(dd, offset + 2);
+                    UInt32 id = BitConverter.ToUInt32(buffer, offset + 2);
                     // Payload view over the shared buffer, e.g. size 10 gives 4 payload bytes
                     // starting at offset+6.
-                    MemoryStream stream = new MemoryStream(dd, offset + headerSize, size-headerSize, true, true);
+                    MemoryStream stream = new MemoryStream(buffer, offset + headerSize, size-headerSize, true, true);
                     offset += size;
                     messages.Enqueue(new KeyValuePair<UInt32, MemoryStream>(id, stream));
                 }
                 // Position tells RecvComplete how many bytes were consumed.
-                transferred.Seek(offset, SeekOrigin.Begin);
+                received.Seek(offset, SeekOrigin.Begin);
             }
 
             public void Notify<T>(T msg)
