@@ -33,9 +33,6 @@ namespace Engine.Framework
 			{
 				module.OnMessage(notify);
 			}
-			else
-			{
-			}
 		}
 
         public void PostMessage(Notifier notify)
@@ -44,9 +41,6 @@ namespace Engine.Framework
             if (this.modules.TryGetValue(notify.MID, out module))
             {
                 module.OnMessage(notify);
-            }
-            else
-            {
             }
         }
 

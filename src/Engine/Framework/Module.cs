@@ -84,7 +84,7 @@ namespace Engine.Framework
                 ushort len = 6;//sizeof(ushort) + sizeof(uint);
                 // Payloads above 65529 bytes overflow the ushort and wrap.
                 len += (ushort)stream.Length;
-                wr.Write((ushort)len);
+                wr.Write(len);
 				wr.Write(Id<T>.Value);
 				// GetBuffer may be longer than the data, so only stream.Length bytes are copied.
 				wr.Write(stream.GetBuffer(), 0, (int)stream.Length);
