@@ -38,7 +38,7 @@ namespace Galrolio
         /// </summary>
         public static void Write<T>(T msg, bool waitResponse = true) where T : new()
         {
-            bool sendNow = tcp != null && (tcp.Now == Tcp.State.Establish || tcp.Now == Tcp.State.Auth);
+            bool sendNow = tcp != null && tcp.CanSend;
             if (!waitResponse)
             {
                 if (sendNow)
@@ -446,7 +446,7 @@ namespace Galrolio
                 {
                     // Sending is allowed only while authenticating or established; otherwise the
                     // connection is closed.
-                    if (Now != Tcp.State.Establish && Now != Tcp.State.Auth)
+                    if (!CanSend)
                     {
                         this.Disconnect();
                         return false;
@@ -481,7 +481,7 @@ namespace Galrolio
                 {
                     try
                     {
-                        if (Now != Tcp.State.Establish && Now != Tcp.State.Auth)
+                        if (!CanSend)
                         {
                             this.Disconnect();
                             return;
@@ -547,6 +547,11 @@ namespace Galrolio
             internal void Ready()
             {
                 this.Now = Tcp.State.Ready;
+            }
+
+            internal bool CanSend
+            {
+                get { return Now == Tcp.State.Establish || Now == Tcp.State.Auth; }
             }
             internal bool Auth(MemoryStream stream)
             {
